@@ -14,9 +14,9 @@ namespace GTRestarter
 
         public logger()
         {
-            // Uses the process module path rather than the working directory, which for a service
-            // is not the install folder.
-            sBasePath = System.IO.Path.GetFullPath(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName.Substring(0, System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName.LastIndexOf("\\")));
+            // Uses the folder of the program's own assembly rather than the working directory, which
+            // for a service is not the install folder, or the process module, which under Mono is the runtime.
+            sBasePath = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
         }
 
         public String time()
