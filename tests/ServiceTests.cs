@@ -100,7 +100,11 @@ namespace GTRestarter.Tests
             }
             finally
             {
-                if (!service.HasExited) Process.Start("kill", "-KILL " + File.ReadAllText(lockFile) + " " + service.Id).WaitForExit();
+                if (!service.HasExited)
+                {
+                    Process.Start("pkill", "-KILL -P " + service.Id).WaitForExit();
+                    service.Kill();
+                }
             }
         }
 
