@@ -9,6 +9,7 @@ import os, re, socket, struct, sys, threading
 
 port, user, password, data = int(sys.argv[1]), sys.argv[2], sys.argv[3], sys.argv[4]
 DONE_MORE, DONE_ERROR, DONE_COUNT = 0x01, 0x02, 0x10
+BRACKETED = r"\[(?:[^\]]|\]\])*\]"  # [name], with "]]" standing for "]"
 
 
 def b_varchar(text):
@@ -48,8 +49,9 @@ def field(payload, at):
 def login(payload):
     # LOGIN7 hides the password: each byte had its nibbles swapped, then was XORed with 0xA5.
     given = bytes(((b ^ 0xA5) << 4 & 0xF0) | ((b ^ 0xA5) >> 4) for b in field(payload, 44))
-    if field(payload, 40).decode("utf-16-le") != user or given.decode("utf-16-le") != password:
-        return None, error(18456, "Login failed for user '%s'." % field(payload, 40).decode("utf-16-le"))
+    login_user = field(payload, 40).decode("utf-16-le")
+    if login_user != user or given.decode("utf-16-le") != password:
+        return None, error(18456, "Login failed for user '%s'." % login_user)
     body = b"\x01\x74\x00\x00\x04" + b_varchar("stub") + b"\x0c\x00\x00\x00"
     return field(payload, 68).decode("utf-16-le"), struct.pack("<BH", 0xAD, len(body)) + body + done(0)
 
@@ -60,9 +62,9 @@ def name(token):
 
 def batch(database, text):
     answer = b""
-    for statement in re.findall(r"(?:\[(?:[^\]]|\]\])*\]|[^;\[])+", text):
-        use = re.fullmatch(r"\s*USE\s*(\[(?:[^\]]|\]\])*\]|\w+)\s*", statement, re.I)
-        delete = re.fullmatch(r"\s*DELETE\s+(?:FROM\s+)?(\[(?:[^\]]|\]\])*\]|\w+)\s*", statement, re.I)
+    for statement in re.findall(r"(?:" + BRACKETED + r"|[^;\[])+", text):
+        use = re.fullmatch(r"\s*USE\s*(" + BRACKETED + r"|\w+)\s*", statement, re.I)
+        delete = re.fullmatch(r"\s*DELETE\s+(?:FROM\s+)?(" + BRACKETED + r"|\w+)\s*", statement, re.I)
         if use:
             if not os.path.isdir(os.path.join(data, name(use[1]))):
                 return database, answer + error(911, "Database '%s' does not exist." % name(use[1]))
