@@ -34,8 +34,8 @@ namespace GTRestarter
                     processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     processStartInfo.FileName = "sc.exe";
                     // sc.exe needs a space after each "name=" option; the service is registered to
-                    // this assembly's path.
-                    processStartInfo.Arguments = string.Format("create \"{1}\" binPath= \"{0}\" DisplayName= \"{2}\" start= {3}", Assembly.GetExecutingAssembly().Location, setting.servicename, setting.displayname, setting.starttype);
+                    // this assembly's path, quoted inside binPath so that a path with spaces stays one program.
+                    processStartInfo.Arguments = string.Format("create \"{1}\" binPath= \"\\\"{0}\\\"\" DisplayName= \"{2}\" start= {3}", Assembly.GetExecutingAssembly().Location, setting.servicename, setting.displayname, setting.starttype);
                     process.StartInfo = processStartInfo;
                     // Does not wait for sc.exe or check its exit code, so the message shows even
                     // when creation fails.
