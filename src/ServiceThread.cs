@@ -33,7 +33,7 @@ namespace GTRestarter
 
                 // Fires at Sunday 23:59 or Monday 00:00; after a run at 23:59 the gap to 00:00 is
                 // under 24 hours, so the second window is skipped.
-                if (((int)dt_date.DayOfWeek == 0 && dt_date.Hour == 23 && dt_date.Minute == 59 || dt_date.DayOfWeek == DayOfWeek.Monday && dt_date.Hour == 0 && dt_date.Minute == 0) && ts.TotalHours > 24)
+                if ((dt_date.DayOfWeek == DayOfWeek.Sunday && dt_date.Hour == 23 && dt_date.Minute == 59 || dt_date.DayOfWeek == DayOfWeek.Monday && dt_date.Hour == 0 && dt_date.Minute == 0) && ts.TotalHours > 24)
                 {
                     dt_lastCheck = dt_date;
                     executeCommand();
