@@ -22,8 +22,7 @@ namespace GTRestarter
         public String time()
         {
             // Suffix like "-2024-03", so a new log file starts each month.
-            String strReturn = DateTime.Now.ToString("-yyyy-MM");
-            return strReturn;
+            return DateTime.Now.ToString("-yyyy-MM");
         }
         
         public void log(String Msg, bool bypass = false)
