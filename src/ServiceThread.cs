@@ -53,7 +53,7 @@ namespace GTRestarter
         public void initConnection()
         {
             SqlConnectionStringBuilder connectionString = new SqlConnectionStringBuilder();
-            connectionString.DataSource = @setting.db_host;
+            connectionString.DataSource = setting.db_host;
             connectionString.UserID = setting.db_user;
             connectionString.Password = setting.db_pass;
 
