@@ -23,10 +23,10 @@ namespace GTRestarter
                 ServiceController[] services = ServiceController.GetServices();
                 // Matches on display name, so changing displayname in config makes an existing
                 // service go unnoticed and sc create runs again.
-                ServiceController serviceName = services.Where(s => s.DisplayName == setting.displayname).FirstOrDefault();
+                ServiceController service = services.Where(s => s.DisplayName == setting.displayname).FirstOrDefault();
        
                 //WENN NULL DANN SERVICE nicht GEFUNDEN ERSTELLE SERVICE
-                if (serviceName == null)
+                if (service == null)
                 {
                     L.log("<NO SERVICE FOUND | UPLOADING SERVICE>", true);
                     Process process = new Process();
